@@ -91,15 +91,9 @@ namespace 画像を一括で分割するソフト.Tests
             return bmp.GetPixel(x, y);
         }
 
-        //画面と同じ呼び方で分割する
-        internal static List<string> Split(string[] files, string dir, string name, Action<string> status = null, DialogResult answer = DialogResult.Yes)
-        {
-            return Run(() => new clsImageBunkatsu().Output_Image_Chopping(files, dir, name, status), answer);
-        }
-
-        //画面のスレッド(Application.Run の中)で job を動かし、出た MessageBox に answer で答える。
+        //画面と同じ呼び方で、画面のスレッド(Application.Run の中)で分割し、出た MessageBox に answer で答える。
         //出た MessageBox を「タイトル:本文」で返す
-        internal static List<string> Run(Func<Task> job, DialogResult answer = DialogResult.Yes)
+        internal static List<string> Split(string[] files, string dir, string name, Action<string> status = null, DialogResult answer = DialogResult.Yes)
         {
             List<string> shown = new List<string>();
             HashSet<Form> answered = new HashSet<Form>();
@@ -125,7 +119,7 @@ namespace 画像を一括で分割するソフト.Tests
             starting.Tick += async (s, e) =>
             {
                 starting.Stop();
-                try { await job(); }
+                try { await new clsImageBunkatsu().Output_Image_Chopping(files, dir, name, status); }
                 catch (Exception ex) { error = ex; }
                 finally { context.ExitThread(); }
             };
