@@ -202,6 +202,9 @@ namespace 画像を一括で分割するソフト
 
                     clsThumbnail clsth = new clsThumbnail();
 
+                    //分割できなかった画像の数
+                    int err_count = 0;
+
                     // Make_resize_image_Count counts source files handled, not tiles. It is shown
                     // as progress and used for the serial file names.
                     foreach(string ImageFileName in All_FileName)
@@ -334,16 +337,19 @@ namespace 画像を一括で分割するソフト
                             break;
                         }
 
+                        System.Drawing.Bitmap? bmp_main = null;
+
                         try
                         {
                             //エラー箇所記録用
                             err_string = "分割画像の取得";
 
-                            System.Drawing.Bitmap? bmp_main;
-
                             using (System.IO.FileStream fs = new System.IO.FileStream(ImageFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                             {
-                                bmp_main = new System.Drawing.Bitmap(fs);
+                                // GDI+ は画像を使う間ずっとストリームを読むので、閉じないメモリ上の写しから作る
+                                System.IO.MemoryStream ms = new System.IO.MemoryStream();
+                                fs.CopyTo(ms);
+                                bmp_main = new System.Drawing.Bitmap(ms);
                             }
 
                             // Drawing at a point uses the image's physical size, so a stored
@@ -356,7 +362,14 @@ namespace 画像を一括で分割するソフト
                             {
                                 // Values other than 3, 6 and 8 (including -1 from a failed read)
                                 // come back at angle 0, with the same size and content.
+                                System.Drawing.Bitmap bmp_before = bmp_main;
                                 bmp_main = clsth.bmp_rotate(bmp_main, exif_flg);
+
+                                //回転前の画像を解放する(回転に失敗した時は同じ画像が返る)
+                                if (bmp_main != bmp_before)
+                                {
+                                    bmp_before.Dispose();
+                                }
                             }
 
                             if (bmp_main != null)
@@ -459,7 +472,7 @@ namespace 画像を一括で分割するソフト
 
                                         // The tile is exactly its final size. Anything drawn
                                         // beyond it is clipped.
-                                        Bitmap Haikei = new(kiritori_wedth, kiritori_height);
+                                        using Bitmap Haikei = new(kiritori_wedth, kiritori_height);
                                         using (System.Drawing.Graphics gr = System.Drawing.Graphics.FromImage(Haikei))
                                         {
                                             //サイズ変更時の画質を調整する
@@ -524,9 +537,8 @@ namespace 画像を一括で分割するソフト
                                                         break;
                                                 }
 
-                                                // bitmap_save swallows its own errors, so a failed
-                                                // write is not reported and the path is still
-                                                // recorded.
+                                                // A failed write throws, so this picture counts as
+                                                // not split and the path is not recorded.
                                                 await clsth.bitmap_save(Haikei, last_page_filepath, true);
 
                                                 //経路一覧
@@ -564,8 +576,8 @@ namespace 画像を一括で分割するソフト
                                                     {
                                                         using (Stream writer = archive.CreateEntry(last_page_filepath, System.IO.Compression.CompressionLevel.Optimal).Open())
                                                         {
-                                                            // Uses the same extension-to-encoder mapping as
-                                                            // bitmap_save.
+                                                            // Uses bitmap_save's extension-to-encoder mapping
+                                                            // for the extensions that ext_str can hold.
                                                             if (System.IO.Path.GetExtension(last_page_filepath).ToLower() == ".jpg" || System.IO.Path.GetExtension(last_page_filepath).ToLower() == ".tmp")
                                                             {
                                                                 Haikei.Save(writer, System.Drawing.Imaging.ImageFormat.Jpeg);
@@ -577,6 +589,10 @@ namespace 画像を一括で分割するソフト
                                                             else if (System.IO.Path.GetExtension(last_page_filepath).ToLower() == ".bmp")
                                                             {
                                                                 Haikei.Save(writer, System.Drawing.Imaging.ImageFormat.Bmp);
+                                                            }
+                                                            else if (System.IO.Path.GetExtension(last_page_filepath).ToLower() == ".webp")
+                                                            {
+                                                                clsth.webp_save(Haikei, writer);
                                                             }
                                                             else
                                                             {
@@ -604,7 +620,8 @@ namespace 画像を一括で分割するソフト
                         }
                         catch
                         {
-                            
+                            bmp_main?.Dispose();
+                            err_count++;
                         }
 
                         // Cancel is also checked after a file, so the tiles already written stay,
@@ -634,6 +651,10 @@ namespace 画像を一括で分割するソフト
                         {
                             
                         }
+                    }
+                    else if (err_count > 0)
+                    {
+                        MessageBox.Show("画像の分割処理が終わりましたが、" + err_count.ToString() + "枚の画像は分割できませんでした。", "処理完了");
                     }
                     else
                     {

@@ -32,7 +32,7 @@ namespace 画像を一括で分割するソフト
 
                     ImageFormat format;
                     //特定の拡張子によってサムネイルの生成タイプを変化
-                    if (Path.GetExtension(filePath).ToLower() == ".jpg" || Path.GetExtension(filePath).ToLower() == ".tmp")
+                    if (Path.GetExtension(filePath).ToLower() == ".jpg" || Path.GetExtension(filePath).ToLower() == ".jpeg" || Path.GetExtension(filePath).ToLower() == ".tmp")
                     {
                         // ".tmp" is also written as JPEG. Any extension not listed here is written
                         // as GIF.
@@ -46,21 +46,47 @@ namespace 画像を一括で分割するソフト
                     {
                         format = ImageFormat.Bmp;
                     }
+                    else if (Path.GetExtension(filePath).ToLower() == ".tif")
+                    {
+                        format = ImageFormat.Tiff;
+                    }
+                    else if (Path.GetExtension(filePath).ToLower() == ".webp")
+                    {
+                        // GDI+ にはWebPのエンコーダーが無いので、SkiaSharpで書き出す
+                        webp_save(bitmap, fs);
+                        return;
+                    }
                     else
                     {
                         // gif形式で生成
                         format = ImageFormat.Gif;
                     }
 
-                    // Errors are swallowed. If Save fails, an empty or partial file can remain at
-                    // filePath.
                     bitmap.Save(fs, format);
                     fs.Close();
                 }
             }
             catch
             {
+                // 保存に失敗した時は、途中までのファイルを残さずに呼び出し元へ知らせる
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+                throw;
             }
+        }
+
+        //--------------------------------------------------------
+        // ■　WebP形式で書き出す（品質100は可逆圧縮）
+        //--------------------------------------------------------
+        public void webp_save(Bitmap bitmap, Stream stream)
+        {
+            using MemoryStream ms = new MemoryStream();
+            bitmap.Save(ms, ImageFormat.Png);
+            ms.Position = 0;
+            using SkiaSharp.SKBitmap sk_bitmap = SkiaSharp.SKBitmap.Decode(ms);
+            sk_bitmap.Encode(stream, SkiaSharp.SKEncodedImageFormat.Webp, 100);
         }
 
         //--------------------------------------------------------
@@ -257,7 +283,7 @@ namespace 画像を一括で分割するソフト
 
                                     //繰り返し
 
-                                    for (int seek2 = base_add; seek2 <= (base_add + 12 * exif_tag_count); seek2 = seek2 + 12)
+                                    for (int seek2 = base_add; seek2 < (base_add + 12 * exif_tag_count); seek2 = seek2 + 12)
                                     {
                                         //exifタグ　2バイト
                                         byte_buf = new byte[2];

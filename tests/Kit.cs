@@ -79,10 +79,11 @@ namespace 画像を一括で分割するソフト.Tests
             return path;
         }
 
+        //WebP も読めるように SkiaSharp で読む
         internal static string SizeOf(string path)
         {
-            using Image img = Image.FromFile(path);
-            return img.Width + "x" + img.Height;
+            using SkiaSharp.SKCodec codec = SkiaSharp.SKCodec.Create(path);
+            return codec.Info.Width + "x" + codec.Info.Height;
         }
 
         internal static Color PixelOf(string path, int x, int y)

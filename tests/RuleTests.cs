@@ -80,21 +80,27 @@ namespace 画像を一括で分割するソフト.Tests
             Assert.Equal(new Size(20, 15), tile.Size);
         }
 
-        //拡張子で書き方が決まる。一覧に無い .webp は GIF で書かれる
+        //拡張子で書き方が決まる。zip の中でも同じ
         [Theory]
-        [InlineData(0, ".jpg", "FF-D8")]
-        [InlineData(1, ".png", "89-50")]
-        [InlineData(2, ".webp", "47-49")]
-        [InlineData(3, ".bmp", "42-4D")]
-        public void The_export_setting_picks_the_extension_and_its_encoder(int export, string ext, string head)
+        [InlineData(0, ".jpg", "FF-D8", 0)]
+        [InlineData(1, ".png", "89-50", 0)]
+        [InlineData(2, ".webp", "52-49", 0)]
+        [InlineData(2, ".webp", "52-49", 1)]
+        [InlineData(3, ".bmp", "42-4D", 0)]
+        public void The_export_setting_picks_the_extension_and_its_encoder(int export, string ext, string head, int zip)
         {
             string dir = Kit.NewDir();
-            Kit.Settings(("rdio_output_export", export));
+            Kit.Settings(("rdio_output_export", export), ("output_zip_Flg", zip));
             string[] files = { Kit.Picture(dir, "a.png", 40, 30) };
 
             Kit.Split(files, dir, "Run");
 
             string tile = Path.Combine(dir, "aRun[0]" + ext);
+            if (zip == 1)
+            {
+                using ZipArchive archive = ZipFile.OpenRead(Path.Combine(dir, "Run.zip"));
+                archive.GetEntry("aRun[0]" + ext).ExtractToFile(tile);
+            }
             Assert.Equal(head, BitConverter.ToString(File.ReadAllBytes(tile), 0, 2));
             Assert.Equal("20x15", Kit.SizeOf(tile));
         }
