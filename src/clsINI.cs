@@ -22,9 +22,9 @@ namespace 画像を一括で分割するソフト {
         private static extern int GetPrivateProfileString(string section, string key, string defaultValue, System.Text.StringBuilder returnValue, int size, string filePath);
 
 
-        private static string filePath = System.Windows.Forms.Application.ProductName + ".ini";  //設定ファイル名
+        private static string fileName = System.Windows.Forms.Application.ProductName + ".ini";  //設定ファイル名
         private static string fileFolder =  System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), System.IO.Path.Combine(Application.CompanyName, Application.ProductName));  //設定の保存場所
-        private string ini_FileName = System.IO.Path.Combine(fileFolder, filePath);
+        private string ini_FilePath = System.IO.Path.Combine(fileFolder, fileName);
 
         //iniファイルに保存
         public void save_int_data(string key, string value)
@@ -36,7 +36,7 @@ namespace 画像を一括で分割するソフト {
             }
 
             // The return value is ignored, so a failed write is silent.
-            WritePrivateProfileString("Data", key, value, this.ini_FileName);
+            WritePrivateProfileString("Data", key, value, this.ini_FilePath);
         }
 
         //iniファイルから読み出し
@@ -53,7 +53,7 @@ namespace 画像を一括で分割するソフト {
             // At 255 characters, longer stored values come back cut to 254 characters.
             System.Text.StringBuilder returnValue = new System.Text.StringBuilder(255);
 
-            GetPrivateProfileString("Data", key, defaultValue, returnValue, returnValue.Capacity, this.ini_FileName);
+            GetPrivateProfileString("Data", key, defaultValue, returnValue, returnValue.Capacity, this.ini_FilePath);
             
             return returnValue.ToString();
         }

@@ -230,27 +230,27 @@ namespace 画像を一括で分割するソフト
                         err_string = "元画像サイズ取得";
 
                         //分割するサイズ
-                        int da = 50;
-                        int db = 50;
+                        int img_w = 50;
+                        int img_h = 50;
 
                         // Opened only to read the size, and disposed at once. A file that cannot
                         // be opened here ends the whole run through the outer catch.
                         using (System.Drawing.Image img = System.Drawing.Image.FromFile(ImageFileName))
                         {
-                            da = img.Width;
-                            db = img.Height;
+                            img_w = img.Width;
+                            img_h = img.Height;
                         }
 
                         //縦横が90度回転して格納されるとき
                         if (exif_flg == 6 || exif_flg == 8)
                         {
                             //90度回転
-                            int ex_tmp = da;
+                            int ex_tmp = img_w;
                             // Orientations 6 and 8 mean the pixels are stored turned 90 degrees.
                             // Swapping the sizes makes the tile sizes follow the upright picture,
                             // which matches bmp_main after rotation.
-                            da = db;
-                            db = ex_tmp;
+                            img_w = img_h;
+                            img_h = ex_tmp;
                         }
 
                         //それぞれの分割後のサイズ
@@ -262,70 +262,70 @@ namespace 画像を一括で分割するソフト
                             // Mode 0 makes full-height vertical strips of the set width. A width
                             // or height of 0 read from settings makes the remainder below divide
                             // by zero, which ends the run in the outer catch.
-                            case 0: chop_span_w = txt_input_yokohaba; chop_span_h = db; break;
-                            case 1: chop_span_w = da; chop_span_h = num_input_takasa; break;
+                            case 0: chop_span_w = txt_input_yokohaba; chop_span_h = img_h; break;
+                            case 1: chop_span_w = img_w; chop_span_h = num_input_takasa; break;
                             case 2: chop_span_w = txt_input_yokohaba; chop_span_h = num_input_takasa; break;
                             // Halves are rounded up, so the first tile takes the odd pixel. With a
                             // width of 1001, the tiles are 501 and 500 wide.
                             case 3:
                                 //田の字の場合
-                                if (da % 2 == 1)
+                                if (img_w % 2 == 1)
                                 {
                                     //もし半分のところが奇数であれば繰り上げ
-                                    chop_span_w = da / 2 + 1;
+                                    chop_span_w = img_w / 2 + 1;
                                 }
                                 else
                                 {
                                     //偶数であればそのまま
-                                    chop_span_w = da / 2;
+                                    chop_span_w = img_w / 2;
                                 }
 
 
                                 //タテの場合
-                                if (db % 2 == 1)
+                                if (img_h % 2 == 1)
                                 {
                                     //もし半分のところが奇数であれば繰り上げ
-                                    chop_span_h = db / 2 + 1;
+                                    chop_span_h = img_h / 2 + 1;
                                 }
                                 else
                                 {
                                     //偶数であればそのまま
-                                    chop_span_h = db / 2;
+                                    chop_span_h = img_h / 2;
                                 }
                                 break;
 
                             case 4:
                                 //上下に２分割
-                                chop_span_w = da;
+                                chop_span_w = img_w;
 
-                                if (db % 2 == 1)
+                                if (img_h % 2 == 1)
                                 {
-                                    chop_span_h = db / 2 + 1;
+                                    chop_span_h = img_h / 2 + 1;
                                 }
                                 else
                                 {
-                                    chop_span_h = db / 2;
+                                    chop_span_h = img_h / 2;
                                 }
                                 break;
 
                             case 5:
                                 //左右に２分割
-                                if (da % 2 == 1)
+                                if (img_w % 2 == 1)
                                 {
-                                    chop_span_w = da / 2 + 1;
+                                    chop_span_w = img_w / 2 + 1;
                                 }
                                 else
                                 {
-                                    chop_span_w = da / 2;
+                                    chop_span_w = img_w / 2;
                                 }
 
-                                chop_span_h = db;
+                                chop_span_h = img_h;
                                 break;
                         }
 
                         //それぞれの分割後のあまり
-                        int last_span_w = da % chop_span_w;
-                        int last_span_h = db % chop_span_h;
+                        int last_span_w = img_w % chop_span_w;
+                        int last_span_h = img_h % chop_span_h;
                         
                         //エラー箇所記録用
                         err_string = "描画開始";
@@ -451,11 +451,11 @@ namespace 画像を一括で分割するソフト
 
                                     for (int w = 0; w <= bmp_main.Width / chop_span_w; w++)
                                     {
-                                        int kiritori_wedth = chop_span_w;
+                                        int kiritori_width = chop_span_w;
                                         if (bmp_main.Width >= chop_span_w * (w + 1))
                                         {
                                             //残り領域で処理
-                                            kiritori_wedth = chop_span_w;
+                                            kiritori_width = chop_span_w;
                                         }
                                         else
                                         {
@@ -467,12 +467,12 @@ namespace 画像を一括で分割するソフト
                                                 break;
                                             }
 
-                                            kiritori_wedth = last_span_w;
+                                            kiritori_width = last_span_w;
                                         }
 
                                         // The tile is exactly its final size. Anything drawn
                                         // beyond it is clipped.
-                                        using Bitmap Haikei = new(kiritori_wedth, kiritori_height);
+                                        using Bitmap Haikei = new(kiritori_width, kiritori_height);
                                         using (System.Drawing.Graphics gr = System.Drawing.Graphics.FromImage(Haikei))
                                         {
                                             //サイズ変更時の画質を調整する
