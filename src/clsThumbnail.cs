@@ -114,7 +114,7 @@ namespace 画像を一括で分割するソフト
                 }
 
                 //度数法からラジアンへと変換
-                float rad = rotate_deg * 3.1415927f / 180;
+                float rad = rotate_deg * (float)Math.PI / 180;
 
                 //回転後のwidthを計算
                 int w_new = (Int32)(Math.Abs(bmp.Width * Math.Cos(rad)) + Math.Abs(bmp.Height * Math.Sin(rad)));
@@ -234,10 +234,8 @@ namespace 画像を一括で分割するソフト
                                 // "Exif".
                                 Array.Copy(bitArray, seek + 4, byte_buf, 0, byte_buf.Length);
 
-                                string byte_str = System.Text.Encoding.UTF8.GetString(byte_buf);
-
                                 //文字列Exif
-                                if (byte_str == "Exif")
+                                if (System.Text.Encoding.UTF8.GetString(byte_buf) == "Exif")
                                 {
                                     // 2 marker + 2 length + "Exif" + two zero bytes = 10, the
                                     // start of the TIFF header. The offsets below are relative to
@@ -276,7 +274,7 @@ namespace 画像を一括で分割するソフト
                                     {
                                         Array.Reverse(byte_buf);
                                     }
-                                    Int16 exif_tag_count = (short)BitConverter.ToInt16(byte_buf, 0);
+                                    Int16 exif_tag_count = BitConverter.ToInt16(byte_buf, 0);
 
                                     //Exif情報の開始位置を設定
                                     base_add = base_add + 2;
