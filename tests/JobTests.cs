@@ -1,11 +1,11 @@
 namespace 画像を一括で分割するソフト.Tests
 {
     /// <summary>
-    /// ../shared/JOBS.md の仕事ごとに一つ
+    /// 利用者の仕事ごとに一つ
     /// </summary>
     public class JobTests
     {
-        //1. 起動するとメイン画面が開く
+        //起動するとメイン画面が開く
         [Fact]
         public void Main_opens_the_main_window()
         {
@@ -27,7 +27,7 @@ namespace 画像を一括で分割するソフト.Tests
             Assert.Equal("画像を一括で分割するソフト", opened);
         }
 
-        //2. 1000枚を超える選択は、何も書かずに断る
+        //1000枚を超える選択は、何も書かずに断る
         [Fact]
         public void More_than_1000_pictures_are_refused_before_anything_is_written()
         {
@@ -41,7 +41,7 @@ namespace 画像を一括で分割するソフト.Tests
             Assert.Empty(Directory.GetFileSystemEntries(dir));
         }
 
-        //3. 画面で変えた設定は clsINI で保存され、次に開いた画面に出る
+        //画面で変えた設定は clsINI で保存され、次に開いた画面に出る
         [Fact]
         public void Settings_changed_in_the_window_are_saved_and_shown_again()
         {
@@ -66,7 +66,7 @@ namespace 画像を一括で分割するソフト.Tests
 
         private static RadioButton Radio(GroupBox group, int index) => group.Controls[0].Controls.OfType<RadioButton>().ElementAt(index);
 
-        //4. 確認で条件を示し、進み具合を知らせ、分割画像を書いて終わりを告げる
+        //確認で条件を示し、進み具合を知らせ、分割画像を書いて終わりを告げる
         [Fact]
         public void Split_asks_with_the_conditions_reports_progress_and_writes_the_tiles()
         {
@@ -92,7 +92,7 @@ namespace 画像を一括で分割するソフト.Tests
             Assert.Equal(Color.Blue.ToArgb(), Kit.PixelOf(Path.Combine(run, "aRun[1].png"), 0, 0).ToArgb());
         }
 
-        //5. 中断すると今の画像の後で止まり、書いた分は残り、次の処理は中断されずに始まる
+        //中断すると今の画像の後で止まり、書いた分は残り、次の処理は中断されずに始まる
         [Fact]
         public void Cancel_stops_after_the_picture_in_hand_and_the_next_run_starts_uncancelled()
         {
